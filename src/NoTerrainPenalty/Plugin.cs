@@ -180,7 +180,7 @@ namespace NoTerrainPenalty
 
             // Patching runs after the config is bound because the transpiled code calls Applies,
             // which reads those entries.
-            Harmony.CreateAndPatchAll(typeof(MeleePatch), ModGuid);
+            new Harmony(ModGuid).CreateClassProcessor(typeof(MeleePatch)).Patch();
             Logger.LogInfo($"{ModName} {ModVersion} loaded");
         }
 
