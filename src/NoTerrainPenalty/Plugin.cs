@@ -24,7 +24,7 @@ namespace NoTerrainPenalty
             List<CodeInstruction> codes = instructions.ToList();
             FieldInfo goFi = AccessTools.Field(typeof(Attack.HitPoint), nameof(Attack.HitPoint.go));
             FieldInfo lowerFi = AccessTools.Field(typeof(Attack), nameof(Attack.m_lowerDamagePerHit));
-            MethodInfo countFi = AccessTools.PropertyGetter(typeof(List<Attack.HitPoint>), nameof(List<Attack.HitPoint>.Count));
+            MethodInfo countGetter = AccessTools.PropertyGetter(typeof(List<Attack.HitPoint>), nameof(List<Attack.HitPoint>.Count));
             MethodInfo helper = AccessTools.Method(typeof(MeleePatch), nameof(CountForPenalty));
 
             CodeInstruction goStore = null;
@@ -49,7 +49,7 @@ namespace NoTerrainPenalty
             // check below treats as not found.
             for (int i = penaltyAt + 1; penaltyAt >= 0 && i < codes.Count && counts.Count < 2; i++)
             {
-                if (codes[i].Calls(countFi))
+                if (codes[i].Calls(countGetter))
                 {
                     counts.Add(i);
                 }
