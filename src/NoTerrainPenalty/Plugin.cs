@@ -158,20 +158,20 @@ namespace NoTerrainPenalty
 
             // Admin-only entries are synced from the server, so clients cannot loosen the rule for
             // themselves.
-            ConfigurationManagerAttributes syncedOff = new ConfigurationManagerAttributes { IsAdminOnly = true };
+            ConfigurationManagerAttributes adminOnly = new ConfigurationManagerAttributes { IsAdminOnly = true };
             _enabled = Config.Bind("General", "Enabled", true,
                 new ConfigDescription("Only creatures (players, mobs, bosses) count toward the melee multi-hit damage penalty. Ground, walls, rocks, trees and building pieces no longer lower damage to creatures.",
-                    null, syncedOff));
+                    null, adminOnly));
             _primary = Config.Bind("General", "PrimaryAttack", true,
-                new ConfigDescription("Apply to primary attacks.", null, syncedOff));
+                new ConfigDescription("Apply to primary attacks.", null, adminOnly));
             _secondary = Config.Bind("General", "SecondaryAttack", true,
-                new ConfigDescription("Apply to secondary attacks.", null, syncedOff));
+                new ConfigDescription("Apply to secondary attacks.", null, adminOnly));
             _excludedSkills = Config.Bind("Filters", "ExcludedSkills", "",
                 new ConfigDescription("Comma separated weapon skill types to leave vanilla (Swords, Knives, Clubs, Polearms, Spears, Axes, Pickaxes).",
-                    null, syncedOff));
+                    null, adminOnly));
             _excludedItems = Config.Bind("Filters", "ExcludedItems", "",
                 new ConfigDescription("Comma separated item prefab names to leave vanilla (example: THSwordKrom, SwordIron).",
-                    null, syncedOff));
+                    null, adminOnly));
 
             ParseFilters();
             // Any changed setting reparses both filter lists, keeping them in step with edits made
