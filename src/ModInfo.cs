@@ -1,8 +1,4 @@
-using System;
 using System.Reflection;
-using System.Runtime.Versioning;
-using System.Security;
-using System.Security.Permissions;
 
 // General Information about an assembly is controlled through the following 
 // set of attributes. Change these attribute values to modify the information
