@@ -66,16 +66,16 @@ namespace NoTerrainPenalty
 
             // replace right to left so the earlier index stays valid.
             // the helper takes the hit list the List.Count call used to get plus the hit object
-            // and the attack (stack: hits, hp, this) then hands back a plain int, so the chain consumes unchanged
+            // and the attack (stack: hits, hitObject, this) then hands back a plain int, so the chain consumes unchanged
             foreach (int idx in new int[] { counts[1], counts[0] })
             {
                 // The replaced Count call may carry branch labels; moving them onto the first
                 // inserted load keeps jumps landing before the helper's arguments are pushed.
-                CodeInstruction loadHp = LoadLocal(goStore).MoveLabelsFrom(codes[idx]);
+                CodeInstruction loadHitObject = LoadLocal(goStore).MoveLabelsFrom(codes[idx]);
                 codes[idx] = new CodeInstruction(OpCodes.Call, helper);
                 // Inserting before idx puts the hit object and this after the hit list already on
                 // the stack, giving the helper its (hits, hitObject, attack) order.
-                codes.InsertRange(idx, new[] { loadHp, new CodeInstruction(OpCodes.Ldarg_0) });
+                codes.InsertRange(idx, new[] { loadHitObject, new CodeInstruction(OpCodes.Ldarg_0) });
             }
 
             Plugin.Log.LogInfo("patched the multi-hit penalty in Attack.DoMeleeAttack");
